@@ -9,6 +9,15 @@ using System.Text;
 
 namespace TelvoVan
 {
+    internal static class Starter
+    {
+        private static void Main()
+        {
+            try { KleinesUpdateV19.Anwenden(AppDomain.CurrentDomain.BaseDirectory, Console.WriteLine); }
+            catch (Exception ex) { NativeMessageBoxV16.Show(ex.Message, "Elvenix"); }
+        }
+    }
+
     // Kleines Update: liegt in \Update eine update.txt mit Version/Datei/Pruefsumme
     // und eine ZIP, werden die Dateien nach Pruefung der Pruefsumme in den Ordner
     // entpackt, die Starter-EXE bleibt unberührt.
@@ -63,11 +72,11 @@ namespace TelvoVan
                         log("Kleines Update: " + entry.FullName + " wird nicht ueberschrieben.");
                         continue;
                     }
-                    var zielPfad = Path.GetFullPath(Path.Combine(ziel, entry.FullName.Replace('/', '\\')));
+                    var zielPfad = Path.GetFullPath(Path.Combine(ziel, entry.FullName.Replace('/', Path.DirectorySeparatorChar)));
                     // ein Eintrag darf nicht aus dem Programmordner ausbrechen
                     // (Zip Slip) - und nicht in den Update-Ordner selbst
-                    if (!zielPfad.StartsWith(ziel.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase) ||
-                        zielPfad.StartsWith(Path.GetFullPath(updateOrdner).TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
+                    if (!zielPfad.StartsWith(ziel.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) ||
+                        zielPfad.StartsWith(Path.GetFullPath(updateOrdner).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                     {
                         log("Kleines Update: unzulaessiger Pfad in der ZIP (" + entry.FullName + "), Update wird verworfen.");
                         zip.Dispose();
