@@ -79,6 +79,17 @@ namespace TelvoVan.Tests
             Assert.False(Directory.Exists(Path.Combine(programm, "Update")));
         }
 
+        [Fact]
+        public void StartZeigtFehlerAlsMeldung()
+        {
+            var zipPfad = LegeUpdateAn("u.zip", new byte[] { 1, 2, 3 });
+            var meldung = Record.Exception(() => ZipFile.OpenRead(zipPfad)).Message;
+
+            string ausgabe, fehler;
+            Assert.Equal(0, Starte(out ausgabe, out fehler));
+            Assert.Contains("Elvenix: " + meldung, fehler);
+        }
+
         [Theory]
         [InlineData("Unter/u.zip", "a.txt", "ungueltiger Dateiname")]
         [InlineData("fehlt.zip", "a.txt", "ZIP fehlt")]
