@@ -13,15 +13,15 @@ namespace TelvoVan
     {
         private static void Main()
         {
-            try { KleinesUpdateV19.Anwenden(AppDomain.CurrentDomain.BaseDirectory, Console.WriteLine); }
-            catch (Exception ex) { NativeMessageBoxV16.Show(ex.Message, "Elvenix"); }
+            try { KleinesUpdate.Anwenden(AppDomain.CurrentDomain.BaseDirectory, Console.WriteLine); }
+            catch (Exception ex) { NativeMessageBox.Show(ex.Message, "Elvenix"); }
         }
     }
 
     // Kleines Update: liegt in \Update eine update.txt mit Version/Datei/Pruefsumme
     // und eine ZIP, werden die Dateien nach Pruefung der Pruefsumme in den Ordner
     // entpackt, die Starter-EXE bleibt unberührt.
-    internal static class KleinesUpdateV19
+    internal static class KleinesUpdate
     {
         internal static void Anwenden(string programmOrdner, Action<string> log)
         {
@@ -177,7 +177,7 @@ namespace TelvoVan
     }
 
     // Fehlermeldung ueber die native MessageBox aus user32.dll (mit Fehlersymbol).
-    internal static class NativeMessageBoxV16
+    internal static class NativeMessageBox
     {
         [DllImport("user32.dll", EntryPoint = "MessageBox", CharSet = CharSet.Unicode)]
         private static extern int MessageBox(IntPtr hWnd, string text, string caption, uint type);

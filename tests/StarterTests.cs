@@ -54,7 +54,7 @@ namespace TelvoVan.Tests
         private int Starte(out string ausgabe, out string fehler)
         {
             var exe = Path.Combine(programm, "Elvenix.exe");
-            File.Copy(typeof(KleinesUpdateV19).Assembly.Location, exe);
+            File.Copy(typeof(KleinesUpdate).Assembly.Location, exe);
             var p = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\"")
                 { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
             ausgabe = p.StandardOutput.ReadToEnd();
@@ -99,7 +99,7 @@ namespace TelvoVan.Tests
         {
             LegeUpdateAn(datei, Zip("a.txt", eintrag));
 
-            KleinesUpdateV19.Anwenden(programm, log.Add);
+            KleinesUpdate.Anwenden(programm, log.Add);
 
             Assert.Contains(log, z => z.Contains(grund));
             Assert.Empty(Directory.GetFileSystemEntries(programm));
@@ -112,7 +112,7 @@ namespace TelvoVan.Tests
             var zipPfad = LegeUpdateAn("u.zip", Zip("a.txt"));
             File.WriteAllBytes(zipPfad, Zip("b.txt"));
 
-            KleinesUpdateV19.Anwenden(programm, log.Add);
+            KleinesUpdate.Anwenden(programm, log.Add);
 
             Assert.Contains(log, z => z.Contains("Pruefsumme passt nicht"));
             Assert.Empty(Directory.GetFileSystemEntries(programm));
@@ -127,7 +127,7 @@ namespace TelvoVan.Tests
 
             using (new FileStream(daten, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
-                KleinesUpdateV19.Anwenden(programm, log.Add);
+                KleinesUpdate.Anwenden(programm, log.Add);
             }
 
             Assert.Contains(log, z => z.Contains("noch geoeffnet"));
